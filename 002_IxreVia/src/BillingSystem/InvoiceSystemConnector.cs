@@ -1,5 +1,4 @@
 using IxreVia.BillingSystem.Models;
-using IxreVia.Database.Collections;
 using IxreVia.Database.Models.BillingSystem;
 using System.Collections.Generic;
 using System.Windows.Forms;

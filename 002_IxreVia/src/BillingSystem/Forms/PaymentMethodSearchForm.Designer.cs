@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using System;
-using IxreVia.Database.Collections;
 using IxreVia.BillingSystem.Models;
 
 namespace IxreVia.BillingSystem.Forms

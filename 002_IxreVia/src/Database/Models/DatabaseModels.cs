@@ -346,7 +346,7 @@ namespace IxreVia.Database.Models
             return Database.SelectOne(this, dictionary);
         }
 
-        public Model Find(object[] pk)
+        public Model Find(params object[] pk)
         {
             return DoFind(pk);
         }

@@ -390,7 +390,7 @@ namespace IxreVia.Database.Models.Allegro
 
                 // Only a Usage value of exactly 1 marks the order as prepaid.
                 order.Prepaid = paymentMethod.Usage == 1;
-                order.PaymentMethod = new BillingSystem.Models.PaymentMethod {Code = paymentMethod.Code};
+                order.PaymentMethod = new IxreVia.BillingSystem.Models.PaymentMethod {Code = paymentMethod.Code};
                 Contractor receiver = null;
                 if (ShipmentAddress != null)
                 {

@@ -6,13 +6,13 @@ namespace IxreVia.Database.Models.Allegro
     /// Links a listing to a warehouse product; one listing may have several products, each with its
     /// own quantity.
     /// </summary>
-    public class ItemProductTable : IxreVia.Database.Table
+    public class ItemProductTable : IxreVia.Database.Models.Table
     {
         public ItemProductTable(IxreVia.Database.Database database) : base(database, "item_product", typeof(ItemProduct))
         {
             // The key is the pair of item_id and product_code, so the same product appears at most
             // once per listing.
-            this.Columns = new List<IxreVia.Database.Column>
+            this.Columns = new List<IxreVia.Database.Models.Column>
             {
                 new ColumnInteger { ColumnName = "item_id", FieldInfo = ModelType.GetField("ItemId"), PrimaryKey = true },
                 new ColumnText { ColumnName = "product_code", FieldInfo = ModelType.GetField("ProductCode"), PrimaryKey = true },

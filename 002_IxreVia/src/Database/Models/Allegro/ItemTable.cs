@@ -12,7 +12,7 @@ namespace IxreVia.Database.Models.Allegro
     {
         public ItemTable(IxreVia.Database.Database database) : base(database, "item", typeof(Item))
         {
-            this.Columns = new List<IxreVia.Database.Column>
+            this.Columns = new List<IxreVia.Database.Models.Column>
             {
                 new ColumnInteger { ColumnName = "id", FieldInfo = ModelType.GetField("Id"), PrimaryKey = true },
                 new ColumnText { ColumnName = "title", FieldInfo = ModelType.GetField("Title") },

@@ -12,7 +12,7 @@ namespace IxreVia.Database.Models.Allegro
         public long Usage;
         public string Code;
 
-        public PaymentMethod(IxreVia.Database.Table table) : base(table)
+        public PaymentMethod(IxreVia.Database.Models.Table table) : base(table)
         {
         }
 

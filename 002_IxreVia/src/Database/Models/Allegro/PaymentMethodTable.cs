@@ -5,11 +5,11 @@ namespace IxreVia.Database.Models.Allegro
     /// <summary>
     /// Table of payment methods, keyed by the text id.
     /// </summary>
-    public class PaymentMethodTable : IxreVia.Database.Table
+    public class PaymentMethodTable : IxreVia.Database.Models.Table
     {
         public PaymentMethodTable(IxreVia.Database.Database database) : base(database, "payment_method", typeof(PaymentMethod))
         {
-            this.Columns = new List<IxreVia.Database.Column>
+            this.Columns = new List<IxreVia.Database.Models.Column>
             {
                 new ColumnText { ColumnName = "id", FieldInfo = ModelType.GetField("Id"), PrimaryKey = true },
                 new ColumnText { ColumnName = "name", FieldInfo = ModelType.GetField("Name") },

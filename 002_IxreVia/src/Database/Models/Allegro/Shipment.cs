@@ -16,7 +16,7 @@ namespace IxreVia.Database.Models.Allegro
         public string Unit;
         public string OwnName;
 
-        public Shipment(IxreVia.Database.Table table) : base(table)
+        public Shipment(IxreVia.Database.Models.Table table) : base(table)
         {
         }
 

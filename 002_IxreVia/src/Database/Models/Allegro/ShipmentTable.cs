@@ -6,11 +6,11 @@ namespace IxreVia.Database.Models.Allegro
     /// <summary>
     /// Table of shipping methods, keyed by a text id.
     /// </summary>
-    public class ShipmentTable : IxreVia.Database.Table
+    public class ShipmentTable : IxreVia.Database.Models.Table
     {
         public ShipmentTable(IxreVia.Database.Database database) : base(database, "shipment", typeof(Shipment))
         {
-            this.Columns = new List<IxreVia.Database.Column>
+            this.Columns = new List<IxreVia.Database.Models.Column>
             {
                 new ColumnText { ColumnName = "id", FieldInfo = ModelType.GetField("Id"), PrimaryKey = true },
                 new ColumnText { ColumnName = "name", FieldInfo = ModelType.GetField("Name") },

@@ -15,7 +15,7 @@ namespace IxreVia.Database.Models.BillingSystem
         public string CompanyVatId;
         public Dictionary<string, InvoiceSystemParameter> Parameters = new Dictionary<string, InvoiceSystemParameter>();
 
-        public InvoiceSystem(IxreVia.Database.Table table) : base(table)
+        public InvoiceSystem(IxreVia.Database.Models.Table table) : base(table)
         {
         }
 

@@ -9,7 +9,7 @@ namespace IxreVia.Database.Models.BillingSystem
         public string Name;
         public string Value;
 
-        public InvoiceSystemParameter(IxreVia.Database.Table table) : base(table)
+        public InvoiceSystemParameter(IxreVia.Database.Models.Table table) : base(table)
         {
         }
     }

@@ -12,7 +12,7 @@ namespace IxreVia.Database.Models.Couriers
         public string Name;
         public Dictionary<string, CourierParameter> Parameters = new Dictionary<string, CourierParameter>();
 
-        public Courier(IxreVia.Database.Table table) : base(table)
+        public Courier(IxreVia.Database.Models.Table table) : base(table)
         {
         }
 

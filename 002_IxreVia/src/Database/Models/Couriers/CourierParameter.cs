@@ -9,7 +9,7 @@ namespace IxreVia.Database.Models.Couriers
         public string Name;
         public string Value;
 
-        public CourierParameter(IxreVia.Database.Table table) : base(table)
+        public CourierParameter(IxreVia.Database.Models.Table table) : base(table)
         {
         }
     }

@@ -45,7 +45,7 @@ namespace IxreVia.Database.Models.Linker
 
         public Dictionary<string, string> DecodedParameters = new Dictionary<string, string>();
 
-        public Queue(IxreVia.Database.Table table) : base(table)
+        public Queue(IxreVia.Database.Models.Table table) : base(table)
         {
 
         }
