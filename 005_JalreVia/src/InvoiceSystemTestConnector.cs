@@ -54,10 +54,10 @@ namespace JalreVia
             // Every order file is written empty; no order data is serialized.
             var data = "";
 
-            // The file name is the order number joined to the folder with a backslash; a number
+            // The file name is the order code joined to the folder with a backslash; a code
             // containing path separators or characters invalid in file names makes WriteAllText
             // throw, and an existing file of the same name is overwritten.
-            File.WriteAllText($"{path}\\{ order.Number }.xml", data);
+            File.WriteAllText($"{path}\\{ order.Code }.xml", data);
         }
 
         public override void Close() { }

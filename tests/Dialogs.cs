@@ -1,0 +1,51 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace Tests
+{
+    /// <summary>
+    /// Answers the program's modal windows as a user would: each time a window of type T is shown,
+    /// the next answer runs on it (fills fields, presses a button).
+    /// </summary>
+    public static class Dialogs
+    {
+        public static void Answer<T>(params Action<T>[] answers) where T : Form
+        {
+            int next = 0;
+            bool acted = false;
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (sender, e) =>
+            {
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form == null)
+                {
+                    acted = false;
+                    if (next >= answers.Length) timer.Dispose();
+                    return;
+                }
+                if (acted || next >= answers.Length) return;
+                acted = true;
+                answers[next++](form);
+            };
+            timer.Start();
+        }
+
+        public static Control Find(Form form, string name)
+        {
+            return form.Controls.Find(name, true).Single();
+        }
+
+        public static void Set(Form form, string name, object value)
+        {
+            var control = Find(form, name);
+            if (control is CheckBox box) box.Checked = (bool)value;
+            else control.Text = (string)value;
+        }
+
+        public static void Press(Form form, string name)
+        {
+            ((Button)Find(form, name)).PerformClick();
+        }
+    }
+}
