@@ -26,6 +26,9 @@ namespace Tests
                 }
                 if (acted || next >= answers.Length) return;
                 acted = true;
+                EventHandler hidden = null;
+                hidden = (s, a) => { acted = false; form.VisibleChanged -= hidden; };
+                form.VisibleChanged += hidden;
                 answers[next++](form);
             };
             timer.Start();
