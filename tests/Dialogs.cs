@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace Tests
@@ -12,12 +13,29 @@ namespace Tests
     {
         public static void Answer<T>(params Action<T>[] answers) where T : Form
         {
+            Answer(form => form is T, answers.Select(answer => (Action<Form>)(form => answer((T)form))).ToArray());
+        }
+
+        /// <summary>
+        /// Answers message boxes: each answer gets the box's text and presses its first button.
+        /// </summary>
+        public static void AnswerMessages(params Action<string>[] answers)
+        {
+            Answer(form => form.GetType().Name == "MessageBoxForm", answers.Select(answer => (Action<Form>)(form =>
+            {
+                answer((string)form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form));
+                ((Button[])form.GetType().GetField("buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).First(button => button != null).PerformClick();
+            })).ToArray());
+        }
+
+        private static void Answer(Func<Form, bool> which, Action<Form>[] answers)
+        {
             int next = 0;
             bool acted = false;
             var timer = new Timer { Interval = 100 };
             timer.Tick += (sender, e) =>
             {
-                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && which(f));
                 if (form == null)
                 {
                     acted = false;

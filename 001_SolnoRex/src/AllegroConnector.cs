@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Xml.Serialization;
+using PaymentMethod = IxreVia.Database.Models.Allegro.PaymentMethod;
 
 namespace SolnoRex
 {
