@@ -7,18 +7,16 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Starts the program's core once for the whole run, in the scratch home that the test
-    /// command gives (HOME), as the program itself does.
+    /// Starts the program once for the whole run (Program.Start: the core, the plug-ins, the
+    /// tasks), in the scratch home that the test command gives.
     /// </summary>
     public class AppFixture
     {
-        public static readonly string Home = Environment.GetEnvironmentVariable("HOME");
-
         public AppFixture()
         {
             if (App.TaskManager == null)
             {
-                App.InitializeAllegro(App.VERSION);
+                SolnoRex.Program.Start();
             }
         }
 

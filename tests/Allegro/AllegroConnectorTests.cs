@@ -59,6 +59,7 @@ namespace Tests.Allegro
         [Fact]
         public void FetchShipmentsKeepsTheLocalCodeOfAMethodUnderANewId()
         {
+            Data.Db.GetTable("shipment").Delete(new Dictionary<string, object> { { "id", "7203cb90-864c-4cda-bf08-dc883f0c78ad" } });
             Data.Save<Shipment>("shipment", new Dictionary<string, object> { { "id", "stary-id-dpd" }, { "name", "Allegro Kurier DPD" }, { "code", "TRANSPORT" }, { "own_name", "Kurier DPD" } });
             connector.FetchShipments(account);
 
@@ -74,6 +75,7 @@ namespace Tests.Allegro
         [Fact]
         public void FetchPaymentMethodsStoresEachPayTypeOnceWithItsUsage()
         {
+            Data.Db.GetTable("payment_method").Delete(new Dictionary<string, object> { { "id", "collect_on_delivery" } });
             connector.FetchPaymentMethods(account, new long[] { 7003 });
             Assert.NotNull(Data.Db.GetTable("payment_method").Find("online"));
             Assert.Null(Data.Db.GetTable("payment_method").Find("collect_on_delivery"));

@@ -38,6 +38,15 @@ namespace IxreVia.Database.Models.Allegro
         }
 
         /// <summary>
+        /// Keeps the local stock_synch setting (and, by Override's substring rule, the local stock)
+        /// when the record is refreshed from marketplace data.
+        /// </summary>
+        public override void Override(Model model, bool preserveColumns = false)
+        {
+            base.Override(model, preserveColumns, "stock_synch");
+        }
+
+        /// <summary>
         /// Price priority: buy-now, then current, then start price, then minimum; the first above
         /// zero wins, and the minimum is returned as is even if zero.
         /// </summary>
