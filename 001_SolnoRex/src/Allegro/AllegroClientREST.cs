@@ -159,11 +159,12 @@ namespace SolnoRex
                 }
 
                 string type = (string)form.SelectToken("payment.type");
-                if (type != null && !methods.ContainsKey(PayType(type)))
+                string id = type == null ? null : PayType(type);
+                if (id != null && !methods.ContainsKey(id))
                 {
-                    methods[PayType(type)] = new PaymentMethodStruct
+                    methods[id] = new PaymentMethodStruct
                     {
-                        paymentMethodId = PayType(type),
+                        paymentMethodId = id,
                         paymentMethodName = type == "CASH_ON_DELIVERY" ? "Płatność przy odbiorze" : type == "WIRE_TRANSFER" ? "Przelew tradycyjny" : type == "ONLINE" ? "Płatność online" : type,
                         paymentMethodImage = "",
                         paymentMethodUsage = type == "ONLINE" ? 1 : type == "WIRE_TRANSFER" ? 2 : type == "CASH_ON_DELIVERY" ? 4 : 0

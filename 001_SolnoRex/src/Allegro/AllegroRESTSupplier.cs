@@ -42,18 +42,7 @@ namespace SolnoRex
             request.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
             request.Timeout = 30000;
 
-            if (body != null)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
-                request.ContentType = MEDIA_TYPE;
-                request.ContentLength = data.Length;
-                using (Stream stream = request.GetRequestStream())
-                {
-                    stream.Write(data, 0, data.Length);
-                }
-            }
-
-            return Send(request);
+            return Send(request, body == null ? null : JsonConvert.SerializeObject(body), MEDIA_TYPE);
         }
 
         /// <summary>
@@ -64,22 +53,25 @@ namespace SolnoRex
             var request = (HttpWebRequest)WebRequest.Create(AuthUrl + path);
             request.Method = "POST";
             request.Accept = "application/json";
-            request.ContentType = "application/x-www-form-urlencoded";
             request.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(ClientId + ":" + ClientSecret));
             request.Timeout = 30000;
 
-            byte[] data = Encoding.UTF8.GetBytes(string.Join("&", form.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value))));
-            request.ContentLength = data.Length;
-            using (Stream stream = request.GetRequestStream())
-            {
-                stream.Write(data, 0, data.Length);
-            }
-
-            return Send(request);
+            return Send(request, string.Join("&", form.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value))), "application/x-www-form-urlencoded");
         }
 
-        private static JToken Send(HttpWebRequest request)
+        private static JToken Send(HttpWebRequest request, string body, string contentType)
         {
+            if (body != null)
+            {
+                byte[] data = Encoding.UTF8.GetBytes(body);
+                request.ContentType = contentType;
+                request.ContentLength = data.Length;
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(data, 0, data.Length);
+                }
+            }
+
             try
             {
                 using (var response = (HttpWebResponse)request.GetResponse())
