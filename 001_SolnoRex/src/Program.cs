@@ -12,6 +12,7 @@ using RenneNix;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -25,7 +26,7 @@ namespace SolnoRex
     /// </summary>
     public static class Program
     {
-        public const string USAGE = "Użycie: SolnoRex.exe [licence | configure <łącznik> | account <login> | export <id zamówienia> | file <id zamówienia> | payment <id formy płatności>]";
+        public const string USAGE = "Użycie: SolnoRex.exe [licence | configure <łącznik> | account <login> | export <id zamówienia> | file <id zamówienia> | payment <id formy płatności> | link <id aukcji> <kod produktu> [ilość] | set <tabela> <id> <kolumna>=<wartość> …]";
 
         [STAThread]
         public static int Main(string[] args)
@@ -146,6 +147,7 @@ namespace SolnoRex
                         return result == "OK" ? 0 : 1;
                     case "export" when argument != null:
                         Form form = FindForm(database, argument);
+                        Exception error = null;
                         try
                         {
                             AllegroConnector.ExportForm(InvoiceSystemConnectorFactory.GetConnector(database), form);
@@ -153,14 +155,23 @@ namespace SolnoRex
                         catch (Exception e)
                         {
                             Logger.Error("Program", e);
+                            error = e;
                         }
                         Console.WriteLine(form.Status + ": " + form.Message);
-                        return form.Status == Form.STATUS_INCOMPLETE ? 1 : 0;
+                        if (error != null && error.Message != form.Message)
+                        {
+                            Console.WriteLine(error.Message);
+                        }
+                        return error != null || form.Status == Form.STATUS_INCOMPLETE ? 1 : 0;
                     case "file" when argument != null:
                         Console.WriteLine(AllegroConnector.FileForm(InvoiceSystemConnectorFactory.GetConnector(database), FindForm(database, argument)) ?? "(brak pliku)");
                         return 0;
                     case "payment" when argument != null:
                         return MapPaymentMethod(database, argument);
+                    case "link" when args.Length > 2:
+                        return Link(database, argument, args[2], args.Length > 3 ? Utils.StringToFloat(args[3]) : 1);
+                    case "set" when args.Length > 3:
+                        return Set(database.GetTable(argument), args[2], args.Skip(3));
                 }
             }
             catch (Exception e)
@@ -246,6 +257,70 @@ namespace SolnoRex
             paymentMethod.Code = form.SelectedPaymentMethod.Code;
             paymentMethod.Update(false);
             Console.WriteLine(paymentMethod.Name + " = " + paymentMethod.Code);
+            return 0;
+        }
+
+        /// <summary>
+        /// Links an offer to a product of the accounting system (the "Aukcje" tab): the link is made
+        /// with price 0, so that an order line's price is spread over the bundle.
+        /// </summary>
+        private static int Link(Database database, string itemId, string code, float quantity)
+        {
+            Item item = (Item)database.GetTable("item").Find(long.Parse(itemId));
+            if (item == null)
+            {
+                Console.WriteLine("Brak aukcji " + itemId + ". Pobierz aukcje synchronizacją.");
+                return 1;
+            }
+
+            var product = InvoiceSystemConnectorFactory.GetConnector(database).SearchForProducts(code).FirstOrDefault(found => found.Code == code);
+            if (product == null)
+            {
+                Console.WriteLine("Brak produktu " + code + " w systemie księgowym");
+                return 1;
+            }
+
+            Table table = database.GetTable("item_product");
+            ItemProduct itemProduct = (ItemProduct)table.Find(item.Id, code) ?? (ItemProduct)table.Create(new Dictionary<string, object> { { "item_id", item.Id }, { "product_code", code } });
+            itemProduct.ProductName = product.Name;
+            itemProduct.Unit = product.Unit;
+            itemProduct.VatRate = product.VatRate;
+            itemProduct.Quantity = quantity;
+            itemProduct.Price = 0;
+            itemProduct.Update(false);
+
+            item.LoadRelations();
+            Console.WriteLine(item.Id + " " + item.Title + ": " + item.GetProductCodes());
+            return 0;
+        }
+
+        /// <summary>
+        /// Sets stored settings of one row (the tabs "Konta Allegro.pl", "Sposoby dostawy" and
+        /// "Aukcje"); nothing is saved when a column is unknown.
+        /// </summary>
+        private static int Set(Table table, string id, IEnumerable<string> assignments)
+        {
+            Column key = table.Columns.First(column => column.PrimaryKey);
+            Model model = table.Find(Convert.ChangeType(id, key.FieldInfo.FieldType, CultureInfo.InvariantCulture));
+            if (model == null)
+            {
+                Console.WriteLine("Brak wiersza " + id + " w tabeli " + table.TableName);
+                return 1;
+            }
+
+            foreach (string assignment in assignments)
+            {
+                Column column = table.Columns.FirstOrDefault(found => assignment.StartsWith(found.ColumnName + "="));
+                if (column == null)
+                {
+                    Console.WriteLine("Nieznana kolumna " + assignment.Split('=')[0] + " w tabeli " + table.TableName);
+                    return 1;
+                }
+                column.FieldInfo.SetValue(model, Convert.ChangeType(assignment.Substring(column.ColumnName.Length + 1), column.FieldInfo.FieldType, CultureInfo.InvariantCulture));
+            }
+
+            model.Update(false);
+            Console.WriteLine("Zapisano " + table.TableName + " " + id);
             return 0;
         }
     }

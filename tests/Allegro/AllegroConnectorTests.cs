@@ -69,7 +69,9 @@ namespace Tests.Allegro
             Assert.Equal(2, ((Shipment)Data.Db.GetTable("shipment").Find("9081532b-5ad3-467d-80bc-9252982e9dd8")).Type);
 
             connector.FetchShipments(account);
-            Assert.Equal("TRANSPORT", ((Shipment)Data.Db.GetTable("shipment").Find("7203cb90-864c-4cda-bf08-dc883f0c78ad")).Code);
+            dpd = (Shipment)Data.Db.GetTable("shipment").Find("7203cb90-864c-4cda-bf08-dc883f0c78ad");
+            Assert.Equal("TRANSPORT", dpd.Code);
+            Assert.Equal("Kurier DPD", dpd.OwnName);
         }
 
         [Fact]

@@ -64,8 +64,7 @@ namespace Tests.Program
                 other.Enabled = 0;
                 other.Update(false);
             }
-            account.SendPackageInfo = 1;
-            account.Update(false);
+            Run(out int result, "set", "account", AllegroConnectorTests.LOGIN, "send_package_info=1");
             OnlyInvoiceSystem(OptimaConnectorTests.Configured("InvoiceSystemOptimaConnector"));
 
             var exported = (Form)Data.Db.GetTable("form").Create(new Dictionary<string, object>
@@ -74,11 +73,11 @@ namespace Tests.Program
                 { "order_code", "A-1000" }, { "status", Form.STATUS_INVOICING }, { "exported_at", Utils.DateTimeToUnixTime(Utils.Now()) }
             });
             exported.Update(false);
-            var item = Data.Item(7001, AllegroConnectorTests.LOGIN, ("PROD1", 2f));
-            item.StockSynch = 1;
-            item.Update(false);
+            Data.Item(7001, AllegroConnectorTests.LOGIN);
+            Assert.Contains(": 2x PROD1", Run(out result, "link", "7001", "PROD1", "2"));
+            Run(out result, "set", "item", "7001", "stock_synch=1");
 
-            string output = Run(out int result);
+            string output = Run(out result);
 
             Assert.Equal(0, result);
             Assert.Contains("Aktualizacja zamówienia " + AllegroConnectorTests.FORM_COD + ": SUCCESS", output);
@@ -92,7 +91,7 @@ namespace Tests.Program
             Assert.Equal(2, exported.Items.Count);
             Assert.Contains(exported.ShipmentTracking, tracking => tracking.PackageId == "00123456789");
 
-            item = (Item)Data.Db.GetTable("item").Find(7001L);
+            var item = (Item)Data.Db.GetTable("item").Find(7001L);
             Assert.Equal(1, item.StockSynch);
             Assert.Equal(6, item.Stock);
             AllegroConnectorFactory.GetConnector(Data.Db).FetchItems(account, (part, parts, page, size, total) => { });
@@ -122,10 +121,21 @@ namespace Tests.Program
             Assert.Contains("Płatność online = płatność on-line", Run(out result, "payment", "online"));
             Assert.Equal("płatność on-line", ((PaymentMethod)Data.Db.GetTable("payment_method").Find("online")).Code);
 
-            Data.Save<Shipment>("shipment", new Dictionary<string, object> { { "id", "2488f7b7-5d1c-4d65-b85c-4cbcf253fd93" }, { "name", "Allegro Paczkomaty InPost" }, { "code", "TRANSPORT" } });
-            Data.Item(7002, AllegroConnectorTests.LOGIN, ("PROD2", 1f));
-            AllegroConnectorFactory.GetConnector(Data.Db).FetchPostBuyForms(account, new[] { AllegroConnectorTests.FORM_PICKUP }, (page, size, total, ids) => true);
+            AllegroConnector connector = AllegroConnectorFactory.GetConnector(Data.Db);
+            connector.FetchShipments(account);
+            connector.FetchItems(account, (part, parts, page, size, total) => { });
+            Data.Db.GetTable("item_product").Delete(new Dictionary<string, object> { { "item_id", 7002L } });
+            Assert.Contains("Nieznana kolumna kod w tabeli shipment", Run(out result, "set", "shipment", "2488f7b7-5d1c-4d65-b85c-4cbcf253fd93", "code=TRANSPORT", "kod=X"));
+            Assert.Equal(1, result);
+            Assert.Equal("", ((Shipment)Data.Db.GetTable("shipment").Find("2488f7b7-5d1c-4d65-b85c-4cbcf253fd93")).Code);
+            Run(out result, "set", "shipment", "2488f7b7-5d1c-4d65-b85c-4cbcf253fd93", "code=TRANSPORT");
+            Assert.Contains("Brak produktu PROD99", Run(out result, "link", "7002", "PROD99"));
+            Assert.Equal(1, result);
+            Assert.Contains(": 1x PROD2", Run(out result, "link", "7002", "PROD2"));
+            connector.FetchPostBuyForms(account, new[] { AllegroConnectorTests.FORM_PICKUP, AllegroConnectorTests.FORM_CANCELED }, (page, size, total, ids) => true);
             Assert.Equal("invoicing:", Run(out result, "export", AllegroConnectorTests.FORM_PICKUP).Trim());
+            Assert.Contains("jest oznaczone jako zakończone lub anulowane", Run(out result, "export", AllegroConnectorTests.FORM_CANCELED));
+            Assert.Equal(1, result);
             Assert.True(File.Exists(Path.Combine(folder, "AL-29aa1c40-90002.xml")));
             Assert.Equal("(brak pliku)", Run(out result, "file", AllegroConnectorTests.FORM_PICKUP).Trim());
             Assert.Contains("Brak zamówienia brak", Run(out result, "file", "brak"));

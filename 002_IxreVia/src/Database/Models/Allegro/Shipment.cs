@@ -21,12 +21,12 @@ namespace IxreVia.Database.Models.Allegro
         }
 
         /// <summary>
-        /// Keeps the local code and unit columns when the record is refreshed from marketplace
-        /// data.
+        /// Keeps the local code, unit and own name columns when the record is refreshed from
+        /// marketplace data.
         /// </summary>
         public override void Override(Model model, bool preserveColumns = false)
         {
-            base.Override(model, preserveColumns, "code,unit");
+            base.Override(model, preserveColumns, "code,unit,own_name");
         }
 
         /// <summary>
