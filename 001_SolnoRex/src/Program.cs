@@ -266,19 +266,8 @@ namespace SolnoRex
         /// </summary>
         private static int Link(Database database, string itemId, string code, float quantity)
         {
-            Item item = (Item)database.GetTable("item").Find(long.Parse(itemId));
-            if (item == null)
-            {
-                Console.WriteLine("Brak aukcji " + itemId + ". Pobierz aukcje synchronizacją.");
-                return 1;
-            }
-
-            var product = InvoiceSystemConnectorFactory.GetConnector(database).SearchForProducts(code).FirstOrDefault(found => found.Code == code);
-            if (product == null)
-            {
-                Console.WriteLine("Brak produktu " + code + " w systemie księgowym");
-                return 1;
-            }
+            Item item = (Item)database.GetTable("item").Find(long.Parse(itemId)) ?? throw new Exception("Brak aukcji " + itemId + ". Pobierz aukcje synchronizacją.");
+            var product = InvoiceSystemConnectorFactory.GetConnector(database).SearchForProducts(code).FirstOrDefault(found => found.Code == code) ?? throw new Exception("Brak produktu " + code + " w systemie księgowym");
 
             Table table = database.GetTable("item_product");
             ItemProduct itemProduct = (ItemProduct)table.Find(item.Id, code) ?? (ItemProduct)table.Create(new Dictionary<string, object> { { "item_id", item.Id }, { "product_code", code } });
@@ -301,21 +290,11 @@ namespace SolnoRex
         private static int Set(Table table, string id, IEnumerable<string> assignments)
         {
             Column key = table.Columns.First(column => column.PrimaryKey);
-            Model model = table.Find(Convert.ChangeType(id, key.FieldInfo.FieldType, CultureInfo.InvariantCulture));
-            if (model == null)
-            {
-                Console.WriteLine("Brak wiersza " + id + " w tabeli " + table.TableName);
-                return 1;
-            }
+            Model model = table.Find(Convert.ChangeType(id, key.FieldInfo.FieldType, CultureInfo.InvariantCulture)) ?? throw new Exception("Brak wiersza " + id + " w tabeli " + table.TableName);
 
             foreach (string assignment in assignments)
             {
-                Column column = table.Columns.FirstOrDefault(found => assignment.StartsWith(found.ColumnName + "="));
-                if (column == null)
-                {
-                    Console.WriteLine("Nieznana kolumna " + assignment.Split('=')[0] + " w tabeli " + table.TableName);
-                    return 1;
-                }
+                Column column = table.Columns.FirstOrDefault(found => assignment.StartsWith(found.ColumnName + "=")) ?? throw new Exception("Nieznana kolumna " + assignment.Split('=')[0] + " w tabeli " + table.TableName);
                 column.FieldInfo.SetValue(model, Convert.ChangeType(assignment.Substring(column.ColumnName.Length + 1), column.FieldInfo.FieldType, CultureInfo.InvariantCulture));
             }
 
