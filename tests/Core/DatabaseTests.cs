@@ -1,6 +1,12 @@
+using IxreVia.Database;
+using IxreVia.Database.Models;
 using IxreVia.Database.Models.Allegro;
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Xunit;
+using Version = IxreVia.Database.Models.Version;
 
 namespace Tests.Core
 {
@@ -54,6 +60,36 @@ namespace Tests.Core
             var items = Data.Db.GetTable("item");
             Assert.Single(items.Find(new Dictionary<string, object> { { "id", 8101L } }));
             Assert.Equal(2, items.FindBy("account_login", "sklep-like-1").Count);
+        }
+
+        [Fact]
+        public void MigrationKeepsStoredWaybillsAndResumesAtTheStepThatFailed()
+        {
+            var db = new Database(Path.GetTempFileName());
+            db.Open();
+            db.Migrate();
+            var form = new FormTable(db);
+            int rebuild = Array.FindIndex(form.Migrations, m => m.StartsWith("CREATE TABLE IF NOT EXISTS form_new"));
+            foreach (string migration in form.Migrations.Take(rebuild)) db.ExecuteNonQuery(migration);
+            db.ExecuteNonQuery("INSERT INTO form (id, waybill_number, waybill_operator) VALUES (7001, '00123', 4)");
+            db.GetTable("version").Create(new Dictionary<string, object> { { "name", "form" }, { "number", (long)rebuild } }).Update(false);
+            db.RegisterTable(form);
+            db.RegisterTable(new StepsTable(db, "CREATE TABLE steps (id INTEGER)", "ALTER TABLE steps ADD COLUMN a TEXT", "ALTER TABLE nowhere ADD COLUMN b TEXT"));
+
+            Assert.ThrowsAny<Exception>(() => db.Migrate());
+
+            Assert.Equal("00123", ((Form)form.Find("7001")).WaybillNumber);
+            Assert.Equal(2, ((Version)db.GetTable("version").Find("steps")).Number);
+            db.Connection.Close();
+        }
+
+        private class StepsTable : Table
+        {
+            public StepsTable(Database database, params string[] steps) : base(database, "steps", typeof(Version))
+            {
+                Columns = new List<Column>();
+                Migrations = steps;
+            }
         }
     }
 }

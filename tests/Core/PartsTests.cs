@@ -57,9 +57,13 @@ namespace Tests.Core
             connector.Close("eksport");
             Assert.True(connector.IsOpen());
             connector.Close("eksport");
+            Assert.True(connector.IsOpen());
+            connector.Close("nieznany");
+            Assert.True(connector.IsOpen());
+            connector.Close("stany");
             Assert.False(connector.IsOpen());
 
-            connector.Open("eksport");
+            connector.Open();
             connector.Close("nieznany");
             Assert.False(connector.IsOpen());
             Assert.Equal("Licznik", connector.GetName());

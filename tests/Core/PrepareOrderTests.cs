@@ -101,6 +101,12 @@ namespace Tests.Core
             form.RelationsLoaded = true;
             form.Update(false);
             Assert.Equal("Faktura (os. fiz.)", Reload("PO-DOC").PrepareOrder().DocumentType);
+
+            Data.Db.GetTable("form_shipment_address").Find("PO-DOC").Delete();
+            order = Reload("PO-DOC").PrepareOrder(false);
+            Assert.Null(order.Receiver);
+            Assert.Null(order.DeliveryAddressDesc);
+            Assert.Equal("AFPO-DOC", order.Buyer.Code);
         }
     }
 }

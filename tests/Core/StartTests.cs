@@ -27,7 +27,7 @@ namespace Tests.Core
             Assert.NotNull(App.TaskManager);
 
             var versions = app.Database.GetTable("version");
-            foreach (Table table in Database.Tables.Values)
+            foreach (Table table in app.Database.Tables.Values)
             {
                 if (table.TableName == "version") continue;
                 var version = (Version)versions.Find(table.TableName);

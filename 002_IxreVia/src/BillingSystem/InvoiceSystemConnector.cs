@@ -51,26 +51,25 @@ namespace IxreVia.BillingSystem
         }
 
         /// <summary>
-        /// A Close for a breakpoint never opened shuts the connection at once, even if other
-        /// breakpoints still hold it. If the connection is already closed, the else branch runs and
-        /// indexing the missing key throws.
+        /// A Close for a breakpoint never opened shuts the connection at once when no other
+        /// breakpoint holds it, and does nothing otherwise.
         /// </summary>
         public void Close(string breakpoint)
         {
-            if (!Breakpoints.ContainsKey(breakpoint) && IsOpen())
+            if (!Breakpoints.ContainsKey(breakpoint) && Breakpoints.Count == 0 && IsOpen())
             {
                 Utilities.Logger.Debug(GetType().Name, "Close @ " + breakpoint);
                 Close();
             }
-            else
+            else if (Breakpoints.ContainsKey(breakpoint))
             {
                 Breakpoints[breakpoint]--;
-                // The connection closes only when this breakpoint's count reaches zero. Counts
-                // held by other breakpoint names are not checked.
+                // The connection closes only when this breakpoint's count reaches zero and no
+                // other breakpoint name holds it.
                 if (Breakpoints[breakpoint] <= 0)
                 {
                     Breakpoints.Remove(breakpoint);
-                    if (IsOpen())
+                    if (Breakpoints.Count == 0 && IsOpen())
                     {
                         Utilities.Logger.Debug(GetType().Name, "Close @ " + breakpoint);
                         Close();

@@ -16,10 +16,10 @@ namespace IxreVia.Database
         public SQLiteConnection Connection { get; }
 
         /// <summary>
-        /// Static, so registrations are shared by every instance; registering the same table name
-        /// twice throws from Dictionary.Add.
+        /// Each instance keeps its own registrations; registering the same table name twice
+        /// throws from Dictionary.Add.
         /// </summary>
-        public static Dictionary<string, Table> Tables { get; } = new Dictionary<string, Table>();
+        public Dictionary<string, Table> Tables { get; } = new Dictionary<string, Table>();
 
         public event EventHandler OnInserted;
 
@@ -497,10 +497,11 @@ namespace IxreVia.Database
                             }
 
                             version.Number++;
+                            // Saved after every step, so a failing script runs again next start
+                            // and the steps before it do not.
+                            versions.Update(version, false);
                         }
 
-                        // Saved once after the loop, so a failing script leaves the number
-                        // unchanged and earlier steps run again next start.
                         versions.Update(version, false);
                     }
                 }

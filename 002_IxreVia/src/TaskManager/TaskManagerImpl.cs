@@ -21,7 +21,7 @@ namespace IxreVia.TaskManager
         private ConcurrentQueue<TaskExecution> Queue = new ConcurrentQueue<TaskExecution>();
         /// <summary>
         /// Maps each queued job's hash to its execution. It is filled on the caller's thread and
-        /// emptied on the runner thread, and unlike Queue it is a plain Dictionary.
+        /// emptied on the runner thread, so both take its lock.
         /// </summary>
         public Dictionary<string, TaskExecution> QueueHash = new Dictionary<string, TaskExecution>();
         /// <summary>
@@ -66,15 +66,18 @@ namespace IxreVia.TaskManager
         {
             TaskExecution taskExecution = new TaskExecutionBuilder().Id(id).Parameters(parameters).Priority(priority).Build();
             string hash = taskExecution.GetHash();
-            if (!QueueHash.ContainsKey(hash))
+            lock (QueueHash)
             {
-                taskExecution.QueuedAt = DateTime.Now;
-                Queue.Enqueue(taskExecution);
-                // The hash is added after Enqueue, so the runner may dequeue the job before the
-                // hash is present.
-                QueueHash.Add(hash, taskExecution);
+                if (!QueueHash.ContainsKey(hash))
+                {
+                    taskExecution.QueuedAt = DateTime.Now;
+                    // The hash is added before Enqueue, so it is present when the runner removes
+                    // it.
+                    QueueHash.Add(hash, taskExecution);
+                    Queue.Enqueue(taskExecution);
+                }
+                return QueueHash[hash];
             }
-            return QueueHash[hash];
         }
 
         public void Start()
@@ -119,7 +122,10 @@ namespace IxreVia.TaskManager
                 {
                     // The hash is removed once the job is done, so the same id and parameters can
                     // be queued again, even while they run.
-                    QueueHash.Remove(outTask.GetHash());
+                    lock (QueueHash)
+                    {
+                        QueueHash.Remove(outTask.GetHash());
+                    }
                     // The check runs before Add, so the archive holds up to 1001 entries, oldest
                     // first.
                     if (Archive.Count > 1000)

@@ -57,19 +57,19 @@ namespace IxreVia.Utilities
             }
 
             IFormatter formatter = new BinaryFormatter();
-            Stream stream = new FileStream(Path(key), FileMode.Open, FileAccess.Read, FileShare.Read);
-            object unserialized = formatter.Deserialize(stream);
-            stream.Close();
-
-            return unserialized;
+            using (Stream stream = new FileStream(Path(key), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                return formatter.Deserialize(stream);
+            }
         }
 
         public void Set(string key, object obj)
         {
             IFormatter formatter = new BinaryFormatter();
-            Stream stream = new FileStream(Path(key), FileMode.Create, FileAccess.Write, FileShare.None);
-            formatter.Serialize(stream, obj);
-            stream.Close();
+            using (Stream stream = new FileStream(Path(key), FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                formatter.Serialize(stream, obj);
+            }
         }
 
         public void Remove(string key)

@@ -17,6 +17,7 @@ namespace IxreVia.Utilities
         public static int Level = 1;
 
         public static Dictionary<string, string> Entries = new Dictionary<string, string>();
+        private static readonly object WriteLock = new object();
 
         private const string LEVEL_DEBUG = "DEBUG";
         private const string LEVEL_INFO = "INFO";
@@ -60,9 +61,8 @@ namespace IxreVia.Utilities
         {
             if (levelNumber >= Level)
             {
-                // The lock is taken on the path string instance, so it serialises writers only
-                // while they share the same Path object.
-                lock (Path)
+                // One lock for every writer, whatever Path holds at the time.
+                lock (WriteLock)
                 {
                     File.AppendAllText(Path, "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] [" + level + "] [" + @namespace + "] " + message + Environment.NewLine);                }
             }

@@ -416,6 +416,12 @@ namespace IxreVia.Database.Models.Allegro
                 // buyer. The receiver itself is only set when a shipment address exists.
                 if (InvoiceOption > 0)
                 {
+                    if (InvoiceData == null)
+                    {
+                        Status = STATUS_INCOMPLETE;
+                        throw new Exception(Message = "Zamówienie " + Id + " wymaga faktury, ale nie ma danych do faktury. Pobierz zamówienie ponownie.");
+                    }
+
                     order.Buyer = InvoiceData.PrepareContractor();
                     order.Buyer.Description = "Login Allegro.pl: " + BuyerLogin;
                     order.Buyer.Email = BuyerEmail;
@@ -430,8 +436,9 @@ namespace IxreVia.Database.Models.Allegro
 
                     order.Buyer.BuyerLogin = BuyerLogin;
                     order.Buyer.Source = account.Login;
-                    // A buyer without a phone number takes the receiver's number.
-                    if (string.IsNullOrEmpty(order.Buyer.PhoneNumber) && !string.IsNullOrEmpty(order.Receiver.PhoneNumber))
+                    // A buyer without a phone number takes the receiver's number, when there is a
+                    // receiver.
+                    if (string.IsNullOrEmpty(order.Buyer.PhoneNumber) && order.Receiver != null && !string.IsNullOrEmpty(order.Receiver.PhoneNumber))
                     {
                         order.Buyer.PhoneNumber = order.Receiver.PhoneNumber;
                     }
@@ -556,12 +563,12 @@ namespace IxreVia.Database.Models.Allegro
                 order.WorthGross = Amount.ToString("F2");
                 order.WorthGrossWithoutShipment = (Amount - PostageAmount).ToString("F2");
                 // The pickup point name wins over the shipment address. The shipment address is
-                // used when there is no pickup point name.
+                // used when there is no pickup point name; with neither, there is no description.
                 if (GdAddress != null && !string.IsNullOrEmpty(GdAddress.FullName))
                 {
                     order.DeliveryAddressDesc = GdAddress.FullName;
                 }
-                else
+                else if (ShipmentAddress != null)
                 {
                     order.DeliveryAddressDesc = ShipmentAddress.FullName + ", " + ShipmentAddress.PostCode + " " + ShipmentAddress.City + ", " + ShipmentAddress.Street;
                 }

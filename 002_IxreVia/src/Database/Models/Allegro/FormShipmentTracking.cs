@@ -75,9 +75,9 @@ namespace IxreVia.Database.Models.Allegro
 
             if (int.TryParse(id, out int index))
             {
-                // Index 0 is also rejected, so the first entry is reachable by its code only; with
-                // 23 entries valid numbers are 1 to 22, e.g. "4" gives "DHL".
-                if (index <= 0 || index >= names.Count)
+                // With 23 entries valid numbers are 0 to 22, e.g. "0" gives "Inny" and "4" gives
+                // "DHL".
+                if (index < 0 || index >= names.Count)
                 {
                     return "(nieznany)";
                 }
