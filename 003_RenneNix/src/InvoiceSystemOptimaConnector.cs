@@ -105,8 +105,8 @@ namespace RenneNix
 
             values["Knt_Kod"] = Utils.CutString(String.IsNullOrEmpty(contractor.Code) ? "" : contractor.Code, 0, 20);
             values["Knt_Nazwa1"] = Utils.CutString(name.Length > 0 ? name[0] : "", 0, 50);
-            values["Knt_Nazwa2"] = Utils.CutString((name.Length > 1 ? name[1] : ""), 50, 50);
-            values["Knt_Nazwa3"] = Utils.CutString((name.Length > 2 ? name[2] : ""), 100, 250);
+            values["Knt_Nazwa2"] = Utils.CutString((name.Length > 1 ? name[1] : ""), 0, 50);
+            values["Knt_Nazwa3"] = Utils.CutString((name.Length > 2 ? name[2] : ""), 0, 250);
             values["Knt_KodPocztowy"] = Utils.CutString(String.IsNullOrEmpty(contractor.PostCode) ? "" : contractor.PostCode, 0, 10);
             values["Knt_Miasto"] = Utils.CutString(String.IsNullOrEmpty(contractor.City) ? "" : contractor.City, 0, 40);
             values["Knt_Poczta"] = Utils.CutString(String.IsNullOrEmpty(contractor.Post) ? "" : contractor.Post, 0, 40);
@@ -132,11 +132,11 @@ namespace RenneNix
             values["Knt_TS_Mod"] = Utils.DateTimeToStringWithTime(Utils.Now());
 
             // When name-based codes are on and no existing contractor was found, the upper-cased
-            // first name line becomes the code. If that code is taken, "/2" to "/19" are tried. If
-            // all are taken, Knt_Kod keeps the value set above.
+            // first name line, cut to the 20 characters of Knt_Kod, becomes the code. If that code
+            // is taken, "/2" to "/19" are tried. If all are taken, Knt_Kod keeps the value set above.
             if (contractors.Count == 0 && this.InvoiceSystem.GetParameterValue(PARAM_USE_CONTRACTOR_CODE, "No") == "Yes")
             {
-                string code = values["Knt_Nazwa1"].ToUpper();
+                string code = Utils.CutString(values["Knt_Nazwa1"].ToUpper(), 0, 20);
 
                 if (this.SearchForContractors(code).Count == 0)
                 {
@@ -144,11 +144,11 @@ namespace RenneNix
                 }
                 else
                 {
-                    // Cutting to 47 leaves room for "/" and two digits, e.g. "/19", within 50
+                    // Cutting to 17 leaves room for "/" and two digits, e.g. "/19", within 20
                     // characters.
-                    if (code.Length > 47)
+                    if (code.Length > 17)
                     {
-                        code = code.Substring(0, 47);
+                        code = code.Substring(0, 17);
                     }
 
                     for (int i = 2; i < 20; i++)
@@ -178,9 +178,8 @@ namespace RenneNix
             if (!contractorExists)
             {
                 String query = this.BuildQuery("cdn.Kontrahenci", values.ToDictionary(x => x.Key, x => (object)x.Value));
-                this.ExecuteQuery(query);
-                // The new id must be read right after the INSERT, on the same connection.
-                contractor.Id = this.GetScopeIdentity();
+                // The new id is read in the same batch as the INSERT.
+                contractor.Id = this.GetScopeIdentity(query);
                 
                 // atrybut dla nowego kontrahenta
                 String attrCode = this.InvoiceSystem.GetParameterValue(PARAM_NEW_CONTR_ATTR, "");
@@ -368,7 +367,7 @@ namespace RenneNix
             xml += "\t\t\t<DETAL>0</DETAL>" + Environment.NewLine;
             xml += "\t\t\t<TYP_NETTO_BRUTTO>2</TYP_NETTO_BRUTTO>" + Environment.NewLine;
             xml += "\t\t\t<RABAT>0.00</RABAT>" + Environment.NewLine;
-            xml += "\t\t\t<OPIS>" + this.PrepareNotice(order) + "</OPIS>" + Environment.NewLine;
+            xml += "\t\t\t<OPIS>" + this.XmlEscape(this.PrepareNotice(order)) + "</OPIS>" + Environment.NewLine;
 
             // True when both parties are null, or when either one compares equal to the other. In
             // that case the ids assigned to one are copied to the other below, so only one
@@ -702,7 +701,7 @@ namespace RenneNix
         public List<Contractor> SearchForContractors(Contractor contractor)
         {
             string[] name = SplitContractorName(contractor.Name);
-            SqlResult result = Query("SELECT Knt_KntId, Knt_Kod, Knt_Nazwa1, Knt_Nazwa2, Knt_Nazwa3, Knt_KodPocztowy, Knt_Miasto, Knt_Poczta, Knt_Ulica, Knt_NrDomu, Knt_NrLokalu, Knt_Telefon1, Knt_Email, Knt_Opis, Knt_Nip, Knt_NipE, Knt_Kraj FROM cdn.Kontrahenci WHERE UPPER(Knt_Nazwa1) = UPPER('" + Utils.CutString(name.Length > 0 ? name[0] : "", 0, 50).Replace("'", "''") + "') AND UPPER(Knt_Nazwa2) = UPPER('" + (Utils.CutString(name.Length > 1 ? name[1] : "", 50, 50)).Replace("'", "''") + "') AND UPPER(Knt_Nazwa3) = UPPER('" + (Utils.CutString(name.Length > 2 ? name[2] : "", 100, 250)).Replace("'", "''") + "') AND UPPER(Knt_KodPocztowy) = UPPER('" + Utils.CutString(contractor.PostCode, 0, 10).Replace("'", "''") + "') AND UPPER(Knt_Miasto) = UPPER('" + Utils.CutString(contractor.City, 0, 40).Replace("'", "''") + "') AND UPPER(Knt_Poczta) = UPPER('" + Utils.CutString(contractor.Post, 0, 40).Replace("'", "''") + "') AND UPPER(Knt_Ulica) = UPPER('" + Utils.CutString(contractor.Street, 0, 40).Replace("'", "''") + "') AND UPPER(Knt_NrDomu) = UPPER('" + Utils.CutString(contractor.HouseNumber, 0, 10).Replace("'", "''") + "') AND UPPER(Knt_NrLokalu) = UPPER('" + Utils.CutString(contractor.PremisesNumber, 0, 10).Replace("'", "''") + "') AND UPPER(Knt_Telefon1) = UPPER('" + Utils.CutString(contractor.PhoneNumber, 0, 20).Replace("'", "''") + "') AND UPPER(REPLACE(Knt_NipE,'-','')) = UPPER('" + (contractor.Nip != null ? Utils.CutString(contractor.Nip.Replace("-", ""), 0, 13).Replace("'", "''") : "") + "') AND UPPER(Knt_Email) = UPPER('" + Utils.CutString(contractor.Email, 0, 127).Replace("'", "''") + "')", 1, 10);
+            SqlResult result = Query("SELECT Knt_KntId, Knt_Kod, Knt_Nazwa1, Knt_Nazwa2, Knt_Nazwa3, Knt_KodPocztowy, Knt_Miasto, Knt_Poczta, Knt_Ulica, Knt_NrDomu, Knt_NrLokalu, Knt_Telefon1, Knt_Email, Knt_Opis, Knt_Nip, Knt_NipE, Knt_Kraj FROM cdn.Kontrahenci WHERE UPPER(Knt_Nazwa1) = UPPER('" + Utils.CutString(name.Length > 0 ? name[0] : "", 0, 50).Replace("'", "''") + "') AND UPPER(Knt_Nazwa2) = UPPER('" + (Utils.CutString(name.Length > 1 ? name[1] : "", 0, 50)).Replace("'", "''") + "') AND UPPER(Knt_Nazwa3) = UPPER('" + (Utils.CutString(name.Length > 2 ? name[2] : "", 0, 250)).Replace("'", "''") + "') AND UPPER(Knt_KodPocztowy) = UPPER('" + Utils.CutString(contractor.PostCode, 0, 10).Replace("'", "''") + "') AND UPPER(Knt_Miasto) = UPPER('" + Utils.CutString(contractor.City, 0, 40).Replace("'", "''") + "') AND UPPER(Knt_Poczta) = UPPER('" + Utils.CutString(contractor.Post, 0, 40).Replace("'", "''") + "') AND UPPER(Knt_Ulica) = UPPER('" + Utils.CutString(contractor.Street, 0, 40).Replace("'", "''") + "') AND UPPER(Knt_NrDomu) = UPPER('" + Utils.CutString(contractor.HouseNumber, 0, 10).Replace("'", "''") + "') AND UPPER(Knt_NrLokalu) = UPPER('" + Utils.CutString(contractor.PremisesNumber, 0, 10).Replace("'", "''") + "') AND UPPER(Knt_Telefon1) = UPPER('" + Utils.CutString(contractor.PhoneNumber, 0, 20).Replace("'", "''") + "') AND UPPER(REPLACE(Knt_NipE,'-','')) = UPPER('" + (contractor.Nip != null ? Utils.CutString(contractor.Nip.Replace("-", ""), 0, 13).Replace("'", "''") : "") + "') AND UPPER(Knt_Email) = UPPER('" + Utils.CutString(contractor.Email, 0, 127).Replace("'", "''") + "')", 1, 10);
 
             List<Contractor> contractors = new List<Contractor>();
 
@@ -1474,12 +1473,12 @@ namespace RenneNix
                 Dictionary<string, string> receiverValues;
                 // Receiver data come from the buyer, from the order itself (when login codes are
                 // used, with the buyer's id and subject type), or from the stored receiver
-                // contractor.
+                // contractor; an order with no receiver takes the default contractor, as in XML.
                 if (this.InvoiceSystem.GetParameterValue(PARAM_EXPORT_RECEIVER_AS_BUYER, "No") == "Yes")
                 {
                     receiverValues = buyerValues;
                 }
-                else if (this.InvoiceSystem.GetParameterValue(PARAM_USE_LOGIN_AS_CONTRACTOR_CODE, "No") == "Yes")
+                else if (this.InvoiceSystem.GetParameterValue(PARAM_USE_LOGIN_AS_CONTRACTOR_CODE, "No") == "Yes" && order.Receiver != null)
                 {
                     Contractor receiver = order.Receiver;
                     string[] name = SplitContractorName(receiver.Name);
@@ -1488,8 +1487,8 @@ namespace RenneNix
                         { "Knt_PodmiotTyp", buyerValues["Knt_PodmiotTyp"] },
                         { "Knt_KntId", buyerValues["Knt_KntId"] },
                         { "Knt_Nazwa1", Utils.CutString(name.Length > 0 ? name[0] : "", 0, 50) },
-                        { "Knt_Nazwa2", Utils.CutString(name.Length > 1 ? name[1] : "", 50, 50) },
-                        { "Knt_Nazwa3", Utils.CutString(name.Length > 2 ? name[2] : "", 100, 250) },
+                        { "Knt_Nazwa2", Utils.CutString(name.Length > 1 ? name[1] : "", 0, 50) },
+                        { "Knt_Nazwa3", Utils.CutString(name.Length > 2 ? name[2] : "", 0, 250) },
                         { "Knt_Kraj", Utils.CutString(String.IsNullOrEmpty(receiver.Country) ? "" : receiver.Country, 0, 40) },
                         { "Knt_Wojewodztwo", "" },
                         { "Knt_Powiat", "" },
@@ -1507,10 +1506,10 @@ namespace RenneNix
                 }
                 else
                 {
-                    receiverValues = this.GetContractor(order.Receiver.Id);                    
+                    receiverValues = order.Receiver != null ? this.GetContractor(order.Receiver.Id) : this.GetDefaultContractor();
                 }
 
-                if(this.InvoiceSystem.GetParameterValue(PARAM_RECEIVER_RO_DETAL, "No") == "Yes")
+                if(this.InvoiceSystem.GetParameterValue(PARAM_RECEIVER_RO_DETAL, "No") == "Yes" && order.Receiver != null)
                 {
                     Contractor receiver = order.Receiver;
                     string[] name = SplitContractorName(receiver.Name);
@@ -1519,8 +1518,8 @@ namespace RenneNix
                     // receiverValues may share stays unchanged for the buyer fields of the header.
                     receiverValues = new Dictionary<string, string>(receiverValues);
                     receiverValues["Knt_Nazwa1"] = Utils.CutString(name.Length > 0 ? name[0] : "", 0, 50);
-                    receiverValues["Knt_Nazwa2"] = Utils.CutString(name.Length > 1 ? name[1] : "", 50, 50);
-                    receiverValues["Knt_Nazwa3"] = Utils.CutString(name.Length > 2 ? name[2] : "", 100, 250);
+                    receiverValues["Knt_Nazwa2"] = Utils.CutString(name.Length > 1 ? name[1] : "", 0, 50);
+                    receiverValues["Knt_Nazwa3"] = Utils.CutString(name.Length > 2 ? name[2] : "", 0, 250);
                     receiverValues["Knt_Kraj"] = Utils.CutString(String.IsNullOrEmpty(receiver.Country) ? "" : receiver.Country, 0, 40);
                     receiverValues["Knt_Wojewodztwo"] = "";
                     receiverValues["Knt_Powiat"] = "";
@@ -2054,9 +2053,7 @@ namespace RenneNix
             values["DAt_WartoscTxt"] = attrValue;
             values["DAt_TrNId"] = TraNag_Id;
             String query = this.BuildQuery("cdn.DokAtrybuty", values);
-            this.ExecuteQuery(query);
-
-            values["DAt_DAtId"] = this.GetScopeIdentity();
+            values["DAt_DAtId"] = this.GetScopeIdentity(query);
             return values;
         }
 
@@ -2097,9 +2094,7 @@ namespace RenneNix
             values["KnA_CzyKopiowacDoVAT"] = result.Rows[0]["DeA_CzyKopiowacDoVAT"];
 
             String query = this.BuildQuery("cdn.KntAtrybuty", values);
-            this.ExecuteQuery(query);
-
-            values["KnA_KnAId"] = this.GetScopeIdentity();
+            values["KnA_KnAId"] = this.GetScopeIdentity(query);
             return values;
         }
 
@@ -2118,9 +2113,7 @@ namespace RenneNix
 			values["TrV_VATWal"] = FormatCurrency((double)values["TrV_VATWal"]);
 
             String query = BuildQuery("cdn.TraVat", values);
-            this.ExecuteQuery(query);
-
-            values["TrV_TrVID"] = this.GetScopeIdentity();
+            values["TrV_TrVID"] = this.GetScopeIdentity(query);
             return values;
         }
 
@@ -2135,8 +2128,7 @@ namespace RenneNix
 			values.Remove("TrE_WartoscZakupu");
 			
             String query = BuildQuery("cdn.TraElem", values);
-            this.ExecuteQuery(query);
-            values["TrE_TrEID"] = this.GetScopeIdentity();
+            values["TrE_TrEID"] = this.GetScopeIdentity(query);
 
             return values;
         }
@@ -2157,9 +2149,7 @@ namespace RenneNix
 			values.Remove("TrN_StatusString");
 			
             String query = BuildQuery("cdn.TraNag", values);
-            this.ExecuteQuery(query);
-
-            values["TrN_TrNID"] = this.GetScopeIdentity();
+            values["TrN_TrNID"] = this.GetScopeIdentity(query);
 
             // Keys from the stored row overwrite those in values. TrN_TrNID keeps the identity
             // just read, because that is what the row holds.
@@ -2214,12 +2204,12 @@ namespace RenneNix
         }
 
         /// <summary>
-        /// SCOPE_IDENTITY returns the last identity made in the current scope. It must run on the
-        /// same open connection, right after the INSERT it belongs to.
+        /// SCOPE_IDENTITY returns the last identity made in the current scope, and a batch is a
+        /// scope of its own, so the INSERT is sent in the same batch, right before it.
         /// </summary>
-        private long GetScopeIdentity()
+        private long GetScopeIdentity(String insertQuery)
         {
-            SqlResult result = this.Query("SELECT SCOPE_IDENTITY() id");
+            SqlResult result = this.Query(insertQuery + "; SELECT SCOPE_IDENTITY() id");
             if (result.Exception != null)
             {
                 throw result.Exception;
@@ -2251,13 +2241,13 @@ namespace RenneNix
 
             if (order.Receiver != null)
             {
-                noticeTemplate = noticeTemplate.Replace("{{numer_telefonu}}", String.IsNullOrEmpty(order.Receiver.PhoneNumber) ? order.Buyer.PhoneNumber : order.Receiver.PhoneNumber);
+                noticeTemplate = noticeTemplate.Replace("{{numer_telefonu}}", String.IsNullOrEmpty(order.Receiver.PhoneNumber) ? order.Buyer?.PhoneNumber : order.Receiver.PhoneNumber);
                 noticeTemplate = noticeTemplate.Replace("{{nazwa_kupujacego}}", order.Receiver.Name);
             }
             else
             {
-                noticeTemplate = noticeTemplate.Replace("{{numer_telefonu}}", String.IsNullOrEmpty(order.Buyer.PhoneNumber) ? order.Receiver.PhoneNumber : order.Buyer.PhoneNumber);
-                noticeTemplate = noticeTemplate.Replace("{{nazwa_kupujacego}}", order.Buyer.Name);
+                noticeTemplate = noticeTemplate.Replace("{{numer_telefonu}}", order.Buyer?.PhoneNumber);
+                noticeTemplate = noticeTemplate.Replace("{{nazwa_kupujacego}}", order.Buyer?.Name);
             }
             noticeTemplate = noticeTemplate.Replace("{{konto_allegro}}", order.AccountLogin);
             noticeTemplate = noticeTemplate.Replace("{{nr_paczkomatu}}", order.CollectionPoint);

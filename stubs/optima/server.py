@@ -52,7 +52,7 @@ def rewrite_code(code):
     code = re.sub(r"\[[^\]]*\]\s*\.\s*(cdn\s*\.)", r"\1", code, flags=re.I)
     code = re.sub(r"\bcdn\s*\.\s*(NumerString|fn_NumerPelny)\s*\(", r"\1(", code, flags=re.I)
     code = re.sub(r"\bdefault\b", "NULL", code, flags=re.I)
-    code = re.sub(r"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", code, flags=re.I)
+    code = re.sub(r"\bSCOPE_IDENTITY\s*\(\s*\)", "scope_identity()", code, flags=re.I)
     code = re.sub(r"\bIsNull\s*\(", "ifnull(", code, flags=re.I)
     code = re.sub(r"\bwith\s*\(\s*updlock\s*\)", "", code, flags=re.I)
     code = re.sub(r"\binformation_schema\s*\.\s*tables\b",
@@ -146,6 +146,9 @@ class Session(socketserver.BaseRequestHandler):
         self.db.execute("ATTACH DATABASE ? AS cdn", (DB_PATH,))
         self.db.create_function("NumerString", -1, numer_string)
         self.db.create_function("fn_NumerPelny", 2, numer_pelny)
+        # SCOPE_IDENTITY(): the id of the last INSERT earlier in the same batch, else NULL.
+        self.scope = None
+        self.db.create_function("scope_identity", 0, lambda: self.scope)
         self.transaction = 0
 
     def finish(self):
@@ -232,12 +235,15 @@ class Session(socketserver.BaseRequestHandler):
 
     def batch(self, sql):
         out = []
+        self.scope = None
         for statement in split_statements(sql):
             if re.match(r"^SET\s", statement, re.I):
                 out.append(done(0x01, 0, 0))
                 continue
             try:
                 cursor = self.db.execute(rewrite(statement))
+                if re.match(r"^INSERT\s", statement, re.I):
+                    self.scope = cursor.lastrowid
                 if cursor.description is not None:
                     rows = cursor.fetchall()
                     out.append(result_set([d[0] for d in cursor.description], rows))

@@ -143,14 +143,22 @@ namespace Tests.Plugins
             var sameLogin = new Contractor { Code = "AF-L2", Name = "Marek Lis z innym adresem", City = "Łódź", BuyerLogin = "marek_lis" };
             byLogin.AddContractor(sameLogin);
             Assert.Equal(withLogin.Id, sameLogin.Id);
+
+            var byName = Connector((InvoiceSystemOptimaConnector.PARAM_USE_CONTRACTOR_CODE, "Yes"));
+            var company = new Contractor { Code = "AF-C", Name = "Przedsiębiorstwo Handlowe Lis\nOddział Kraków", City = "Kraków" };
+            byName.AddContractor(company);
+            Assert.Equal("PRZEDSIĘBIORSTWO HAN", Scalar("SELECT Knt_Kod FROM cdn.Kontrahenci WHERE Knt_KntId = " + company.Id));
+            Assert.Equal("Oddział Kraków", Scalar("SELECT Knt_Nazwa2 FROM cdn.Kontrahenci WHERE Knt_KntId = " + company.Id));
         }
 
         [Fact]
         public void AddOrderWritesTheXmlFileOnce()
         {
             string folder = AppFixture.NewFolder("optima-xml");
-            var connector = Connector((InvoiceSystemOptimaConnector.PARAM_XML_PATH, folder), (InvoiceSystemOptimaConnector.PARAM_STOREHOUSE, "MAGAZYN"), (InvoiceSystemOptimaConnector.PARAM_DOC_ATTR_COLLECTION_POINT, "PUNKT_ODBIORU"));
+            var connector = Connector((InvoiceSystemOptimaConnector.PARAM_XML_PATH, folder), (InvoiceSystemOptimaConnector.PARAM_STOREHOUSE, "MAGAZYN"), (InvoiceSystemOptimaConnector.PARAM_DOC_ATTR_COLLECTION_POINT, "PUNKT_ODBIORU"),
+                (InvoiceSystemOptimaConnector.PARAM_NOTICE_TEMPLATE, "{{wiadomosc}}"));
             var order = NewOrder("X-2001", "ewa_z");
+            order.BuyerMessage = "Kubek & herbata <razem>";
             connector.AddOrder(order);
 
             string path = Path.Combine(folder, "X-2001.xml");
@@ -159,6 +167,7 @@ namespace Tests.Plugins
             Assert.Contains("<KOD>PROD1</KOD>", xml);
             Assert.Contains("<RAZEM_BRUTTO>35.10</RAZEM_BRUTTO>", xml);
             Assert.Contains("<FORMA>przelew</FORMA>", xml);
+            Assert.Contains("<OPIS>Kubek &amp; herbata &lt;razem&gt;</OPIS>", xml);
             Assert.Contains("<WARTOSC>POZ01</WARTOSC>", xml);
             Assert.Contains("<KOD>" + InvoiceSystemOptimaConnector.CONTRACTOR_CODE + "</KOD>", xml);
 
@@ -212,6 +221,15 @@ namespace Tests.Plugins
             Assert.Equal(order.Id, again.Id);
             Assert.Equal(order.Number, again.Number);
             Assert.Single(connector.SearchForOrders("D-3001"));
+
+            var noReceiver = NewOrder("D-3003", "ewa_db");
+            noReceiver.Buyer = noReceiver.Receiver;
+            noReceiver.Buyer.PhoneNumber = null;
+            noReceiver.Receiver = null;
+            connector.Open();
+            connector.AddOrder(noReceiver);
+            connector.Close();
+            Assert.Equal("RO/3/" + DateTime.Now.Year, noReceiver.Number);
 
             var noWarehouse = Connector((InvoiceSystemOptimaConnector.PARAM_SAVE_ORDERS_INTO_XML, "No"), (InvoiceSystemOptimaConnector.PARAM_SAVE_ORDERS_INTO_DB, "Yes"), (InvoiceSystemOptimaConnector.PARAM_STOREHOUSE, "BRAK"));
             var failing = NewOrder("D-3002", "ewa_db");
