@@ -584,7 +584,7 @@ namespace RenneNix
         {
             Logger.Debug(this.GetType().Name, "Konfigurowanie połączenia do systemu Comarch ERP Optima");
 
-            InvoiceSystemOptimaForm form = new InvoiceSystemOptimaForm();
+            using InvoiceSystemOptimaForm form = new InvoiceSystemOptimaForm();
 
             form.Initialize(this.InvoiceSystem);
 

@@ -109,7 +109,7 @@ namespace JalreVia
 
         public override DialogResult Configure()
         {
-            var configure = new InvoiceSystemTestForm();
+            using var configure = new InvoiceSystemTestForm();
 
             configure.Initialize(InvoiceSystem);
 
